@@ -234,8 +234,9 @@ namespace JALSATIX
                     cmd.CommandText = "SP_Save_SMS";
                     cmd.Parameters.Clear();
                     cmd.Parameters.AddWithValue("XTime", XTime);
-                    // The value passed as @Failed is stored by the procedure in the IsOk column.
-                    cmd.Parameters.AddWithValue("Failed", Failed);
+                    // The procedure stores @Failed in IsOk, which SP_Rep_SMS reports as sent when
+                    // 1, so what it is given is whether the message went out.
+                    cmd.Parameters.AddWithValue("Failed", !Failed);
                     DateTime dtnow = DateTime.Now;
                     cmd.Parameters.AddWithValue("TimeSent", dtnow);
                     // For example, a Persian date of 1399, 7 and 5 is stored as "1399/07/05". That

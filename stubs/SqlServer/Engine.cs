@@ -633,7 +633,7 @@ class Session : IDisposable
             case "count": return "count(" + (f.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "") + A(0) + ")";
             case "checksum": return "tsql_checksum(" + A(0) + ")";
             case "getdate": return "tsql_getdate()";
-            case "datepart": return "tsql_datepart(" + Str(((ColumnReferenceExpression)args[0]).MultiPartIdentifier.Identifiers[0].Value) + ", " + A(1) + ")";
+            case "datepart": return "tsql_datepart(" + Str(Text(args[0])) + ", " + A(1) + ")";
             case "substring": return "substr(" + A(0) + ", " + A(1) + ", " + A(2) + ")";
             case "ltrim": return "ltrim(" + A(0) + ", ' ')";
             case "rtrim": return "rtrim(" + A(0) + ", ' ')";

@@ -132,5 +132,55 @@ namespace JALSATIX.Tests
             Assert.Null(db.Open_SQL_Scalar(" Select X From NoSuchTable "));
             Assert.False(db.EXEC_SQL(" Delete From NoSuchTable "));
         }
+        [Fact]
+        public void ArchiveSentMessage()
+        {
+            DateTime dt = Queue("09120000007", "archived");
+            Assert.True(db.Save_SMS(dt, false));
+            Assert.Equal(0, Convert.ToInt32(db.Open_SQL_Scalar(" Select Count(*) From Tbl_Send ")));
+            DataRow row = db.Open_SQL(" Select TimeSentF, TimeKey, Mobile From Tbl_SMS_Sent Where SMS = 'archived' ", null, null).Tables[0].Rows[0];
+            Assert.Equal(Database.Format_Date_Str(Calendar.ConvertToPersian(DateTime.Now).ArrayType), row["TimeSentF"]);
+            Assert.Equal(dt, row["TimeKey"]);
+            Assert.Equal("09120000007", row["Mobile"]);
+            db.Connection.Close();
+            Assert.False(db.Save_SMS(dt, false));
+        }
+
+        [Fact]
+        public void ReportByPersianDate()
+        {
+            Assert.True(db.Save_SMS(Queue("09120000008", "went out"), false));
+            Assert.True(db.Save_SMS(Queue("09120000009", "failed"), true));
+            Assert.True(db.Save_SMS(Queue("09120000010", "last year"), false));
+            db.Execute_SQL(" Update Tbl_SMS_Sent Set TimeSentF = '1300/01/01' Where SMS = 'last year' ", NoParams, NoParams);
+            string sToday = Database.Format_Date_Str(Calendar.ConvertToPersian(DateTime.Now).ArrayType);
+
+            DataTable dt = db.Rep_SMS(sToday, sToday).Tables[0];
+            DataRow row = dt.Select("SMS = 'went out'")[0];
+            Assert.Equal("ارسال شد", row["SmsStat"]);
+            Assert.Equal("نرم افزار پيامک نمونه", row["ProgName"]);
+            DateTime dtSent = Convert.ToDateTime(row["TimeSent"]);
+            Assert.Equal(dtSent.Hour + ":" + dtSent.Minute + ":" + dtSent.Second, row["TimeSentX"]);
+            Assert.Equal("ارسال نشد", dt.Select("SMS = 'failed'")[0]["SmsStat"]);
+            Assert.Empty(dt.Select("SMS = 'last year'"));
+            Assert.Single(db.Rep_SMS("1300/01/01", "1300/12/29").Tables[0].Rows);
+        }
+
+        [Fact]
+        public void IncomingPartsMerged()
+        {
+            DateTime dtNow = DateTime.Now;
+            Assert.True(db.Save_Incoming("09120000011", "+989120000000", "lo!", 1, 7, 2, 2, dtNow, ""));
+            Assert.True(db.Save_Incoming("09120000011", "+989120000000", "Hel", 2, 7, 1, 2, dtNow, ""));
+            Assert.True(db.Save_Incoming("09120000012", "+989120000000", "half", 3, 8, 1, 2, dtNow, ""));
+            Assert.True(db.Merge_Concatenate());
+
+            DataTable dt = db.Open_SQL(" Select SMS, PartRef, PartSec, PartCnt From Tbl_Received Where Mobile = @Mobile ",
+                new object[] { "Mobile" }, new object[] { "09120000011" }).Tables[0];
+            Assert.Single(dt.Rows);
+            Assert.Equal("Hello!", dt.Rows[0]["SMS"]);
+            Assert.Equal("0 0 0", dt.Rows[0]["PartRef"] + " " + dt.Rows[0]["PartSec"] + " " + dt.Rows[0]["PartCnt"]);
+            Assert.Equal(8, db.Open_SQL(" Select PartRef From Tbl_Received Where Mobile = '09120000012' ", null, null).Tables[0].Rows[0][0]);
+        }
     }
 }
