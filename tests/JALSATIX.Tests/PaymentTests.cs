@@ -1,0 +1,123 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace JALSATIX.Tests
+{
+    /// <summary>
+    /// Restores PaymentSMS.Sys from the program's folder as the database PaymentSMS.
+    /// </summary>
+    public class PaymentFixture
+    {
+        public int iRestore;
+        public string strMaster;
+        public string strPayment;
+
+        public PaymentFixture()
+        {
+            ProgramFolder.Prepare();
+            bool bIsSQL = false;
+            string strUser = "", strPass = "";
+            string strServer = Database.Load_SQL(ref bIsSQL, ref strUser, ref strPass);
+            strMaster = Database.Create_ConnectionString(strServer, "master", "SQL", strUser, strPass);
+            strPayment = Database.Create_ConnectionString(strServer, "PaymentSMS", "SQL", strUser, strPass);
+            iRestore = Database.Restore_Backup(strMaster);
+        }
+    }
+
+    public class PaymentTests : IClassFixture<PaymentFixture>
+    {
+        readonly PaymentFixture fx;
+
+        public PaymentTests(PaymentFixture fixture)
+        {
+            fx = fixture;
+        }
+
+        Database Open(string strConnection)
+        {
+            Database db = new Database(strConnection);
+            db.Connection.Open();
+            return db;
+        }
+
+        [Fact]
+        public void RestoreBackup()
+        {
+            Assert.Equal(0, fx.iRestore);
+            Assert.Equal(1, Convert.ToInt32(Open(fx.strPayment).Open_SQL_Scalar(" Select Count(*) From TblOptions ")));
+            Assert.Equal(-1, Database.Restore_Backup(fx.strMaster));
+        }
+
+        [Fact]
+        public void LoginAndChangePassword()
+        {
+            Assert.Equal(0, Database.Check_Login(fx.strPayment, ""));
+            Assert.True(Database.ChangePass(fx.strPayment, "  secret "));
+            Assert.Equal(0, Database.Check_Login(fx.strPayment, "secret"));
+            Assert.Equal(1, Database.Check_Login(fx.strPayment, ""));
+            Assert.Equal(-1, Database.Check_Login(Database.Create_ConnectionString("127.0.0.1,1", "PaymentSMS", "SQL", "sa", "sa") + ";Connection Timeout=2", "secret"));
+        }
+
+        [Fact]
+        public void DeletePerson()
+        {
+            Database db = Open(fx.strPayment);
+            Assert.True(db.Execute_SQL(" Insert Into Tbl_Person (ID) Values(@ID) ", new object[] { "ID" }, new object[] { 7 }));
+            new Database(fx.strPayment).Delete_Person(7);
+            Assert.Equal(0, Convert.ToInt32(db.Open_SQL_Scalar(" Select Count(*) From Tbl_Person Where ID = 7 ")));
+        }
+
+        [Fact]
+        public void TruncateLogFile()
+        {
+            Database db = Open(fx.strPayment);
+            db.Execute_SQL(" Insert Into Tbl_Person (ID) Values(1) ", new object[0], new object[0]);
+            string strLog = Convert.ToString(db.Open_SQL_Scalar(" select filename from sysfiles WHERE FILEID=2 "));
+            Assert.True(new FileInfo(strLog).Length > 0);
+            Assert.True(new Database(fx.strPayment).Truncate_LogFile());
+            Assert.Equal(0, new FileInfo(strLog).Length);
+        }
+
+        [Fact]
+        public void TempTableLivesWithItsConnection()
+        {
+            Database db = Open(fx.strMaster);
+            db.Create_Temp();
+            Database other = Open(fx.strPayment);
+            string strCount = " Select Count(*) from Tempdb..Sysobjects Where Name = '##JALSATIX' ";
+            Assert.Equal(1, Convert.ToInt32(other.Open_SQL_Scalar(strCount)));
+            db.Connection.Close();
+            SqlConnection.ClearPool(db.Connection);
+            for (int i = 0; i < 50 && Convert.ToInt32(other.Open_SQL_Scalar(strCount)) > 0; i++) Thread.Sleep(100);
+            Assert.Equal(0, Convert.ToInt32(other.Open_SQL_Scalar(strCount)));
+        }
+
+        [Fact]
+        public void LicenceLockRefuses()
+        {
+            Database db = Open(fx.strPayment);
+            bool bShown = false;
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
+            {
+                timer.Interval = 200;
+                timer.Tick += delegate
+                {
+                    foreach (Form frm in Application.OpenForms)
+                        if (frm is FrmMessage)
+                        {
+                            bShown = true;
+                            ((Button)frm.AcceptButton).PerformClick();
+                            return;
+                        }
+                };
+                timer.Start();
+                Assert.False(db.Check_4_Lock());
+            }
+            Assert.True(bShown);
+        }
+    }
+}
