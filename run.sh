@@ -30,7 +30,7 @@ if [ "$1" = test ] || [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:$(cat "$display")
 fi
 if [ "$1" = test ]; then
-  timeout 900 dotnet test tests/JALSATIX.Tests --no-build ${TESTARGS:-}
+  timeout 900 dotnet test tests/JALSATIX.Tests --no-build
 else
   mono bin/Debug/net48/JALSATIX.exe
 fi
