@@ -15,13 +15,19 @@ namespace JALSATIX.Tests
         public int iCheckBefore;
         public bool bCreated;
 
-        public ServerFixture()
+        /// <summary>The connection settings that the start reads, on the given database.</summary>
+        internal static SQL_Connection_Options Settings(string strDataBase)
         {
             ProgramFolder.Prepare();
             bool bIsSQL = false;
             string strUser = "", strPass = "";
             string strServer = Database.Load_SQL(ref bIsSQL, ref strUser, ref strPass);
-            Database.SQL_PARAMS = new SQL_Connection_Options(strServer, bIsSQL ? "SQL" : "WIN", strUser, strPass, "master");
+            return new SQL_Connection_Options(strServer, bIsSQL ? "SQL" : "WIN", strUser, strPass, strDataBase);
+        }
+
+        public ServerFixture()
+        {
+            Database.SQL_PARAMS = Settings("master");
             Database db = new Database(Database.SQL_PARAMS.ToString());
             db.Connection.Open();
             iCheckBefore = db.Check_DataBase();

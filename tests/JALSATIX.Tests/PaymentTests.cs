@@ -18,12 +18,8 @@ namespace JALSATIX.Tests
 
         public PaymentFixture()
         {
-            ProgramFolder.Prepare();
-            bool bIsSQL = false;
-            string strUser = "", strPass = "";
-            string strServer = Database.Load_SQL(ref bIsSQL, ref strUser, ref strPass);
-            strMaster = Database.Create_ConnectionString(strServer, "master", "SQL", strUser, strPass);
-            strPayment = Database.Create_ConnectionString(strServer, "PaymentSMS", "SQL", strUser, strPass);
+            strMaster = ServerFixture.Settings("master").ToString();
+            strPayment = ServerFixture.Settings("PaymentSMS").ToString();
             iRestore = Database.Restore_Backup(strMaster);
         }
     }
