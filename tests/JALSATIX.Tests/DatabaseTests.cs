@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Threading;
+using System.Windows.Forms;
 using Persia;
 using Xunit;
 
@@ -64,6 +65,16 @@ namespace JALSATIX.Tests
             Assert.Equal(0, db.Check_DataBase());
             db.Connection.Close();
             Assert.Equal(-1, db.Check_Connection());
+        }
+
+        [Fact]
+        public void StartStopsAtLicenceLock()
+        {
+            Frm_Main frm = new Frm_Main();
+            Assert.True(PaymentTests.AnswerMessages(delegate { Application.Run(frm); }));
+            Assert.False(frm.CheckClose);
+            Assert.Equal("JALSATIX_DB", Database.SQL_PARAMS.DatabaseName);
+            Assert.Equal(Calendar.ConvertToPersian(DateTime.Now).ArrayType, new int[] { Database.iYear, Database.iMonth, Database.iDay });
         }
 
         [Fact]

@@ -92,10 +92,12 @@ namespace JALSATIX.Tests
             Assert.Equal(0, Convert.ToInt32(other.Open_SQL_Scalar(strCount)));
         }
 
-        [Fact]
-        public void LicenceLockRefuses()
+        /// <summary>
+        /// Runs the action and clicks OK on each FrmMessage that it shows, as a user would.
+        /// Returns whether one was shown.
+        /// </summary>
+        internal static bool AnswerMessages(Action action)
         {
-            Database db = Open(fx.strPayment);
             bool bShown = false;
             using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
             {
@@ -111,9 +113,18 @@ namespace JALSATIX.Tests
                         }
                 };
                 timer.Start();
-                Assert.False(db.Check_4_Lock());
+                action();
             }
-            Assert.True(bShown);
+            return bShown;
+        }
+
+        [Fact]
+        public void LicenceLockRefuses()
+        {
+            Database db = Open(fx.strPayment);
+            bool bLock = true;
+            Assert.True(AnswerMessages(delegate { bLock = db.Check_4_Lock(); }));
+            Assert.False(bLock);
         }
     }
 }
