@@ -648,7 +648,7 @@ class Session : IDisposable
                     "isprocedure" => "P",
                     var other => throw new SqlError("The stand-in does not know the object property " + other + ".")
                 };
-                return "(SELECT type = '" + type + "' FROM sysobjects WHERE id = " + A(0) + ")";
+                return "(CASE WHEN " + A(0) + " IN (SELECT id FROM sysobjects WHERE type = '" + type + "') THEN 1 ELSE 0 END)";
             default:
                 throw new SqlError($"'{f.FunctionName.Value}' is not a recognized built-in function name.", 195);
         }
