@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.Threading;
 using System.Windows.Forms;
 using Persia;
@@ -75,6 +76,8 @@ namespace JALSATIX.Tests
             Assert.False(frm.CheckClose);
             Assert.Equal("JALSATIX_DB", Database.SQL_PARAMS.DatabaseName);
             Assert.Equal(Calendar.ConvertToPersian(DateTime.Now).ArrayType, new int[] { Database.iYear, Database.iMonth, Database.iDay });
+            Database.SELF.Connection.Close();
+            SqlConnection.ClearPool(Database.SELF.Connection);
         }
 
         [Fact]

@@ -81,15 +81,20 @@ namespace JALSATIX.Tests
         [Fact]
         public void TempTableLivesWithItsConnection()
         {
+            Database other = Open(fx.strPayment);
+            Func<int> Count = () => Convert.ToInt32(other.Open_SQL_Scalar(" Select Count(*) from Tempdb..Sysobjects Where Name = '##JALSATIX' "));
+            Func<int> CountOnceClosed = () =>
+            {
+                for (int i = 0; i < 50 && Count() > 0; i++) Thread.Sleep(100);
+                return Count();
+            };
+            Assert.Equal(0, CountOnceClosed()); // the session of an earlier start may still be ending
             Database db = Open(fx.strMaster);
             db.Create_Temp();
-            Database other = Open(fx.strPayment);
-            string strCount = " Select Count(*) from Tempdb..Sysobjects Where Name = '##JALSATIX' ";
-            Assert.Equal(1, Convert.ToInt32(other.Open_SQL_Scalar(strCount)));
+            Assert.Equal(1, Count());
             db.Connection.Close();
             SqlConnection.ClearPool(db.Connection);
-            for (int i = 0; i < 50 && Convert.ToInt32(other.Open_SQL_Scalar(strCount)) > 0; i++) Thread.Sleep(100);
-            Assert.Equal(0, Convert.ToInt32(other.Open_SQL_Scalar(strCount)));
+            Assert.Equal(0, CountOnceClosed());
         }
 
         /// <summary>
