@@ -53,8 +53,7 @@ class Server
         con.Open();
         using var cmd = con.CreateCommand();
         cmd.CommandText = "PRAGMA journal_mode=WAL; CREATE TABLE IF NOT EXISTS sysobjects(id INTEGER PRIMARY KEY, name TEXT COLLATE NOCASE, " +
-            "type TEXT, parent TEXT COLLATE NOCASE, col TEXT, definition TEXT, session INTEGER); " +
-            "INSERT INTO sysobjects(name, type) SELECT name, 'U' FROM sqlite_master WHERE type = 'table' AND name NOT IN (SELECT name FROM sysobjects) AND name <> 'sysobjects'";
+            "type TEXT, parent TEXT COLLATE NOCASE, col TEXT, definition TEXT, session INTEGER)";
         cmd.ExecuteNonQuery();
         return con;
     }
@@ -111,10 +110,10 @@ class Session : IDisposable
 
     // ---- entry points -------------------------------------------------------------------
 
-    public List<ResultSet> Batch(string sql, Dictionary<string, object> parameters)
+    public List<ResultSet> Batch(string sql)
     {
         output = new();
-        Guard(() => WithScope(parameters, () => RunScript(sql)));
+        Guard(() => WithScope(new Dictionary<string, object>(), () => RunScript(sql)));
         return output;
     }
 
@@ -510,7 +509,7 @@ class Session : IDisposable
             rs.Types[i] = d.Contains("datetime") ? "datetime" : d == "bit" ? "bit"
                 : values.All(v => v is long) && (values.Count > 0 || d.Contains("int"))
                     ? (d.Contains("bigint") || values.Any(v => (long)v > int.MaxValue || (long)v < int.MinValue) ? "bigint" : "int")
-                : values.Count > 0 && values.All(v => v is double or long) ? "float" : "nvarchar";
+                : "nvarchar";
         }
         return rs;
     }

@@ -55,7 +55,7 @@ class Connection
                     try
                     {
                         List<ResultSet> results;
-                        lock (server) results = rpc ? Rpc(data) : session.Batch(Encoding.Unicode.GetString(data, Headers(data), data.Length - Headers(data)), new());
+                        lock (server) results = rpc ? Rpc(data) : session.Batch(Encoding.Unicode.GetString(data, Headers(data), data.Length - Headers(data)));
                         foreach (ResultSet rs in results) w.Results(rs);
                         w.Done((byte)(rpc ? 0xFE : 0xFD), 0, 0);
                     }
@@ -194,19 +194,14 @@ class TdsReader
         byte type = Byte();
         switch (type)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x6F: // INTN, BITN, FLTN, DATETIMN
+            case 0x26: case 0x68: case 0x6F: // INTN, BITN, DATETIMN
                 Byte();
                 byte[] v = Take(Byte());
                 if (v.Length == 0) return null;
-                if (type == 0x6D) return v.Length == 8 ? BitConverter.ToDouble(v) : BitConverter.ToSingle(v);
                 if (type == 0x6F)
-                {
-                    DateTime day = new DateTime(1900, 1, 1).AddDays(v.Length == 8 ? BitConverter.ToInt32(v) : BitConverter.ToUInt16(v));
-                    double ms = v.Length == 8 ? BitConverter.ToUInt32(v, 4) * 10 / 3.0 : BitConverter.ToUInt16(v, 2) * 60000.0;
-                    return Session.DateText(day.AddMilliseconds(Math.Round(ms)));
-                }
+                    return Session.DateText(new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(v)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(v, 4) * 10 / 3.0)));
                 return v.Length switch { 1 => (long)v[0], 2 => (long)BitConverter.ToInt16(v), 4 => (long)BitConverter.ToInt32(v), _ => BitConverter.ToInt64(v) };
-            case 0xE7: case 0xEF: case 0xA7: case 0xAF: // NVARCHAR, NCHAR, VARCHAR, CHAR
+            case 0xE7: // NVARCHAR
                 int max = U16();
                 p += 5;
                 byte[] bytes;
@@ -223,7 +218,7 @@ class TdsReader
                     if (n == 0xFFFF) return null;
                     bytes = Take(n);
                 }
-                return type is 0xE7 or 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
+                return Encoding.Unicode.GetString(bytes);
             default:
                 throw new SqlError($"The stand-in does not take parameters of TDS type 0x{type:X2}.");
         }
@@ -284,7 +279,6 @@ class TokenWriter
                 case "int": Bytes(0x26, 4); break;
                 case "bigint": Bytes(0x26, 8); break;
                 case "bit": Bytes(0x68, 1); break;
-                case "float": Bytes(0x6D, 8); break;
                 case "datetime": Bytes(0x6F, 8); break;
                 default: Bytes(0xE7); U16(8000); Bytes(0x09, 0x04, 0xD0, 0x00, 0x34); break;
             }
@@ -307,7 +301,6 @@ class TokenWriter
             case "int": Bytes(4); I32(Convert.ToInt32(v)); break;
             case "bigint": Bytes(8); Bytes(BitConverter.GetBytes(Convert.ToInt64(v))); break;
             case "bit": Bytes(1, (byte)(Convert.ToInt64(v) != 0 ? 1 : 0)); break;
-            case "float": Bytes(8); Bytes(BitConverter.GetBytes(Convert.ToDouble(v))); break;
             case "datetime":
                 DateTime t = DateTime.Parse(Convert.ToString(v, inv), inv);
                 Bytes(8);
