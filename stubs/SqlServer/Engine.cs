@@ -353,11 +353,11 @@ class Session : IDisposable
             bool notNull = c.Constraints.OfType<NullableConstraintDefinition>().Any(n => !n.Nullable);
             parts.Add(Q(col) + (c.IdentityOptions != null ? " INTEGER PRIMARY KEY" : " " + TypeName(c.DataType)) + (notNull ? " NOT NULL" : ""));
         }
-        foreach (var pk in s.Definition.TableConstraints.OfType<UniqueConstraintDefinition>())
+        foreach (var pk in s.Definition.TableConstraints.OfType<UniqueConstraintDefinition>().Where(c => c.IsPrimaryKey))
         {
             var cols = pk.Columns.Select(c => c.Column.MultiPartIdentifier.Identifiers.Last().Value).ToList();
             if (!(cols.Count == 1 && cols[0].Equals(identity, StringComparison.OrdinalIgnoreCase)))
-                parts.Add((pk.IsPrimaryKey ? "PRIMARY KEY (" : "UNIQUE (") + string.Join(", ", cols.Select(Q)) + ")");
+                parts.Add("PRIMARY KEY (" + string.Join(", ", cols.Select(Q)) + ")");
         }
         Run("CREATE TABLE " + Object(s.SchemaObjectName) + "(" + string.Join(", ", parts) + ")");
         Run($"INSERT INTO sysobjects(name, type) VALUES({Str(table)}, 'U')");
@@ -528,7 +528,6 @@ class Session : IDisposable
         if (q is QueryParenthesisExpression p) return Query(p.QueryExpression, names);
         if (q is not QuerySpecification s) throw new SqlError("The stand-in does not handle " + q.GetType().Name + ".");
         var sb = new StringBuilder("SELECT ");
-        if (s.UniqueRowFilter == UniqueRowFilter.Distinct) sb.Append("DISTINCT ");
         sb.Append(string.Join(", ", s.SelectElements.Select(el =>
         {
             if (el is SelectStarExpression star)
@@ -555,12 +554,8 @@ class Session : IDisposable
     string Table(TableReference t) => t switch
     {
         NamedTableReference n => Object(n.SchemaObject) + " AS " + Q(n.Alias?.Value ?? n.SchemaObject.BaseIdentifier.Value),
-        QualifiedJoin j => Table(j.FirstTableReference) + (j.QualifiedJoinType switch
-        {
-            QualifiedJoinType.Inner => " INNER JOIN ",
-            QualifiedJoinType.LeftOuter => " LEFT JOIN ",
-            _ => throw new SqlError("The stand-in does not handle a " + j.QualifiedJoinType + " join.")
-        }) + Table(j.SecondTableReference) + " ON " + B(j.SearchCondition),
+        QualifiedJoin j when j.QualifiedJoinType == QualifiedJoinType.Inner =>
+            Table(j.FirstTableReference) + " INNER JOIN " + Table(j.SecondTableReference) + " ON " + B(j.SearchCondition),
         _ => throw new SqlError("The stand-in does not handle " + t.GetType().Name + ".")
     };
 
@@ -601,22 +596,14 @@ class Session : IDisposable
             "@@FETCH_STATUS" => fetchStatus.ToString(Inv),
             _ => throw new SqlError("The stand-in does not know " + g.Name + ".")
         },
-        IntegerLiteral or NumericLiteral or RealLiteral => ((Literal)e).Value,
+        IntegerLiteral l => l.Value,
         StringLiteral s => Str(s.Value),
         NullLiteral => "NULL",
         ParenthesisExpression p => "(" + E(p.Expression) + ")",
         UnaryExpression u => (u.UnaryExpressionType == UnaryExpressionType.Negative ? "-" : "") + E(u.Expression),
-        BinaryExpression b => b.BinaryExpressionType switch
-        {
-            BinaryExpressionType.Add => "tsql_add(" + E(b.FirstExpression) + ", " + E(b.SecondExpression) + ")",
-            BinaryExpressionType.Subtract => "(" + E(b.FirstExpression) + " - " + E(b.SecondExpression) + ")",
-            BinaryExpressionType.Multiply => "(" + E(b.FirstExpression) + " * " + E(b.SecondExpression) + ")",
-            BinaryExpressionType.Divide => "(" + E(b.FirstExpression) + " / " + E(b.SecondExpression) + ")",
-            _ => throw new SqlError("The stand-in does not handle the operator " + b.BinaryExpressionType + ".")
-        },
+        BinaryExpression b when b.BinaryExpressionType == BinaryExpressionType.Add => "tsql_add(" + E(b.FirstExpression) + ", " + E(b.SecondExpression) + ")",
         FunctionCall f => Function(f),
         CastCall c => "CAST(" + E(c.Parameter) + " AS " + (TypeName(c.DataType) is var t && t.Contains("int") ? "INTEGER" : t.Contains("char") ? "TEXT" : throw new SqlError("The stand-in casts only to integer and character types.")) + ")",
-        SearchedCaseExpression c => "CASE" + string.Concat(c.WhenClauses.Select(w => " WHEN " + B(w.WhenExpression) + " THEN " + E(w.ThenExpression))) + (c.ElseExpression == null ? "" : " ELSE " + E(c.ElseExpression)) + " END",
         SimpleCaseExpression c => "CASE " + E(c.InputExpression) + string.Concat(c.WhenClauses.Select(w => " WHEN " + E(w.WhenExpression) + " THEN " + E(w.ThenExpression))) + (c.ElseExpression == null ? "" : " ELSE " + E(c.ElseExpression)) + " END",
         ScalarSubquery s => "(" + Query(s.QueryExpression, new List<string>()) + ")",
         _ => throw new SqlError("The stand-in does not handle " + e.GetType().Name + ".")
@@ -629,7 +616,7 @@ class Session : IDisposable
         switch (f.FunctionName.Value.ToLowerInvariant())
         {
             case "isnull": return "ifnull(" + A(0) + ", " + A(1) + ")";
-            case "count": return "count(" + (f.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "") + A(0) + ")";
+            case "count": return "count(" + A(0) + ")";
             case "checksum": return "tsql_checksum(" + A(0) + ")";
             case "getdate": return "tsql_getdate()";
             case "datepart": return "tsql_datepart(" + Str(Text(args[0])) + ", " + A(1) + ")";
@@ -669,7 +656,8 @@ class Session : IDisposable
         BooleanNotExpression n => "NOT " + B(n.Expression),
         BooleanParenthesisExpression p => "(" + B(p.Expression) + ")",
         BooleanIsNullExpression n => "(" + E(n.Expression) + (n.IsNot ? " IS NOT NULL)" : " IS NULL)"),
-        BooleanTernaryExpression t => "(" + E(t.FirstExpression) + (t.TernaryExpressionType == BooleanTernaryExpressionType.NotBetween ? " NOT" : "") + " BETWEEN " + E(t.SecondExpression) + " AND " + E(t.ThirdExpression) + ")",
+        BooleanTernaryExpression t when t.TernaryExpressionType == BooleanTernaryExpressionType.Between =>
+            "(" + E(t.FirstExpression) + " BETWEEN " + E(t.SecondExpression) + " AND " + E(t.ThirdExpression) + ")",
         LikePredicate l => "(" + E(l.FirstExpression) + (l.NotDefined ? " NOT LIKE " : " LIKE ") + E(l.SecondExpression) + ")",
         ExistsPredicate x => "EXISTS (" + Query(x.Subquery.QueryExpression, new List<string>()) + ")",
         _ => throw new SqlError("The stand-in does not handle " + b.GetType().Name + ".")
