@@ -26,7 +26,7 @@ fi
 if [ "$1" = test ] || [ -z "${DISPLAY:-}" ]; then
   display=$(mktemp)
   Xvfb -displayfd 3 -screen 0 1024x768x24 -nolisten tcp 3>"$display" 2>/dev/null & pids+=($!)
-  for i in $(seq 100); do [ -s "$display" ] && break; sleep 0.1; done
+  for i in $(seq 600); do [ -s "$display" ] && break; sleep 0.1; done
   export DISPLAY=:$(cat "$display")
 fi
 if [ "$1" = test ]; then
