@@ -5,7 +5,7 @@
 #                 on the display or under Xvfb.
 set -euo pipefail
 cd "$(dirname "$0")"
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
+if ! command -v mono >/dev/null || ! command -v Xvfb >/dev/null; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb >/dev/null
 fi
 export MONO_IOMAP=all
@@ -19,7 +19,7 @@ case "${1:-}" in
 esac
 pids=()
 trap 'kill ${pids[@]} 2>/dev/null' EXIT
-if ! (echo >/dev/tcp/127.0.0.1/$port) 2>/dev/null; then
+if [ "$1" = test ] || ! (echo >/dev/tcp/127.0.0.1/$port) 2>/dev/null; then
   dotnet .build/sqlserver/SqlServer.dll $port "$data" & pids+=($!)
   for i in $(seq 100); do (echo >/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.2; done
 fi
