@@ -79,6 +79,7 @@ class Session : IDisposable
     int tranCount, fetchStatus = -1;
     List<ResultSet> output;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    static readonly TSql160Parser Parser = new(true); // requests run one at a time, under the server's lock
 
     public Session(Server server, int sessionId, string db)
     {
@@ -122,7 +123,7 @@ class Session : IDisposable
         output = new();
         Guard(() =>
         {
-            if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) ExecuteSql(parameters.Values.ToList(), parameters);
+            if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) ExecuteSql(parameters);
             else CallProcedure(name, parameters);
         });
         return output;
@@ -150,25 +151,24 @@ class Session : IDisposable
 
     void RunScript(string sql)
     {
-        var fragment = new TSql160Parser(true).Parse(new StringReader(sql), out IList<ParseError> errors);
+        var fragment = Parser.Parse(new StringReader(sql), out IList<ParseError> errors);
         if (errors.Count > 0) throw new SqlError(errors[0].Message, 102);
         foreach (TSqlBatch b in ((TSqlScript)fragment).Batches)
             foreach (TSqlStatement st in b.Statements) Exec(st);
     }
 
     /// <summary>sp_executesql: the statement, its parameter list, then the named values.</summary>
-    void ExecuteSql(List<object> values, Dictionary<string, object> named)
+    void ExecuteSql(Dictionary<string, object> named)
     {
         var parameters = named.Skip(Math.Min(2, named.Count)).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
-        WithScope(parameters, () => RunScript(Convert.ToString(values[0], Inv)));
+        WithScope(parameters, () => RunScript(Convert.ToString(named.Values.First(), Inv)));
     }
 
     void CallProcedure(string name, Dictionary<string, object> args)
     {
         object text = Scalar("SELECT definition FROM sysobjects WHERE type = 'P' AND name = " + Str(name));
         if (text == null) throw new SqlError($"Could not find stored procedure '{name}'.", 2812);
-        var parser = new TSql160Parser(true);
-        var script = (TSqlScript)parser.Parse(new StringReader((string)text), out _);
+        var script = (TSqlScript)Parser.Parse(new StringReader((string)text), out _);
         var proc = (CreateProcedureStatement)script.Batches[0].Statements[0];
         var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         foreach (ProcedureParameter p in proc.Parameters)
@@ -336,7 +336,7 @@ class Session : IDisposable
         if (defaults.Count > 0)
         {
             columns.AddRange(defaults.Select(d => (string)d[0]));
-            source = "SELECT *, " + string.Join(", ", defaults.Select(d => E(new TSql160Parser(true).ParseExpression(new StringReader((string)d[1]), out _)))) + " FROM (" + source + ")";
+            source = "SELECT *, " + string.Join(", ", defaults.Select(d => E(Parser.ParseExpression(new StringReader((string)d[1]), out _)))) + " FROM (" + source + ")";
         }
         Run("INSERT INTO " + Object(target.SchemaObject) + (columns.Count > 0 ? "(" + string.Join(", ", columns.Select(Q)) + ") " : " ") + source);
     }
@@ -383,14 +383,9 @@ class Session : IDisposable
         var reference = (ExecutableProcedureReference)entity;
         string name = reference.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value;
         var args = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-        var values = new List<object>();
         foreach (ExecuteParameter p in reference.Parameters)
-        {
-            object value = Eval(p.ParameterValue);
-            values.Add(value);
-            args[p.Variable?.Name.TrimStart('@') ?? "#" + values.Count] = value;
-        }
-        if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) ExecuteSql(values, args);
+            args[p.Variable?.Name.TrimStart('@') ?? "#" + args.Count] = Eval(p.ParameterValue);
+        if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) ExecuteSql(args);
         else CallProcedure(name, args);
     }
 
@@ -415,9 +410,12 @@ class Session : IDisposable
         var moves = s.Options.OfType<MoveRestoreOption>().ToDictionary(m => Convert.ToString(Eval(m.LogicalFileName), Inv), m => LocalPath(Convert.ToString(Eval(m.OSFileName), Inv)), StringComparer.OrdinalIgnoreCase);
         string dataPath = moves.TryGetValue(logical, out string p) ? p : srv.PathOf(db);
         if (dataPath != srv.PathOf(db)) throw new SqlError($"The stand-in keeps database '{db}' at '{srv.PathOf(db)}' and can't move it to '{dataPath}'.", 3156);
-        if (srv.Find(db) != null && !s.Options.Any(o => o.OptionKind == RestoreOptionKind.Replace))
-            throw new SqlError($"The backup set holds a backup of a database other than the existing '{db}' database.", 3154);
-        if (srv.Find(db) is string old) foreach (string f in Directory.GetFiles(srv.Dir, old + ".mdf*")) File.Delete(f);
+        if (srv.Find(db) is string old)
+        {
+            if (!s.Options.Any(o => o.OptionKind == RestoreOptionKind.Replace))
+                throw new SqlError($"The backup set holds a backup of a database other than the existing '{db}' database.", 3154);
+            foreach (string f in Directory.GetFiles(srv.Dir, old + ".mdf*")) File.Delete(f);
+        }
         File.Copy(backup, dataPath);
         Server.Open(dataPath).Dispose();
     }
