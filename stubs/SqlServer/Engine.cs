@@ -77,6 +77,7 @@ class Session : IDisposable
     Scope scope = new();
     readonly Dictionary<string, Cursor> open = new(StringComparer.OrdinalIgnoreCase);
     int tranCount, fetchStatus = -1;
+    DateTime now; // GETDATE() is read once per statement, as SQL Server does
     List<ResultSet> output;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static readonly TSql160Parser Parser = new(true); // requests run one at a time, under the server's lock
@@ -90,7 +91,7 @@ class Session : IDisposable
         Run("ATTACH DATABASE " + Str(srv.PathOf("tempdb")) + " AS tempdb");
         con.CreateFunction("tsql_add", (object a, object b) => Add(a, b), true);
         con.CreateFunction("tsql_checksum", (object a) => Checksum(a), true);
-        con.CreateFunction("tsql_getdate", () => DateText(DateTime.Now), false);
+        con.CreateFunction("tsql_getdate", () => DateText(now), false);
         con.CreateFunction("tsql_datepart", (string part, object d) => DatePart(part, d), true);
         con.CreateFunction("tsql_quotename", (string s) => s == null ? null : "[" + s.Replace("]", "]]") + "]", true);
         con.CreateFunction("tsql_parsename", (string s, long n) => ParseName(s, (int)n), true);
@@ -135,7 +136,7 @@ class Session : IDisposable
         catch (Exception e)
         {
             if (tranCount > 0) { Run("ROLLBACK"); tranCount = 0; }
-            if (e is SqliteException se) throw new SqlError(se.Message, 50000 + se.SqliteErrorCode);
+            if (e is SqliteException se) throw new SqlError(se.Message, se.SqliteExtendedErrorCode == 1555 ? 2627 : 50000 + se.SqliteErrorCode); // 1555: primary key
             throw;
         }
     }
@@ -185,6 +186,7 @@ class Session : IDisposable
 
     void Exec(TSqlStatement statement)
     {
+        now = DateTime.Now;
         switch (statement)
         {
             case SelectStatement s when s.Into != null:

@@ -17,6 +17,7 @@ int sessions = 50;
 while (true)
 {
     TcpClient client = listener.AcceptTcpClient();
+    client.NoDelay = true; // as SQL Server does: each reply goes out at once
     int id = Interlocked.Increment(ref sessions);
     new Thread(() => new Connection(server, client, id).Serve()) { IsBackground = true }.Start();
 }
