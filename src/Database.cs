@@ -273,6 +273,8 @@ namespace JALSATIX
                     return true;
                 }
             }
+            // 2627: another row took this datetime tick as its XTime key. A new try takes a later one.
+            catch (SqlException ex) when (ex.Number == 2627) { return Send_Sms_To_List(sMobileNo, sSMS, IsFarsi); }
             catch { return false; }
         }
         /// <summary>
@@ -1133,7 +1135,8 @@ namespace JALSATIX
 			sb.Append("     [IndexValue] [bigint] NULL, ");
             sb.Append(" 	[SendOrder] [int] NULL, ");
             // XTime defaults to getdate() and is the clustered primary key. Two inserts within the
-            // same datetime tick therefore collide, and the second insert fails.
+            // same datetime tick therefore collide, and the second insert fails; Send_Sms_To_List
+            // then tries again.
             sb.Append(" 	[XTime] [datetime] NOT NULL CONSTRAINT [DF_Tbl_Send_XTime]  DEFAULT (getdate()), ");
             sb.Append("  CONSTRAINT [PK_Tbl_Send] PRIMARY KEY CLUSTERED  ");
             sb.Append(" ( ");
@@ -1431,8 +1434,10 @@ namespace JALSATIX
                 StringBuilder sb = new StringBuilder();
 
                 sb.Append(" Insert Into Tbl_ECopy(Mobile, SMS, SMSType, ProgName, UserName, ComputerName, ExData, ");
-                sb.Append(" ExData1, XState, TryToSend, IndexValue, SendOrder) Select Mobile, SMS, SMSType, ProgName, UserName, ComputerName, ExData, ");
-                sb.Append(" ExData1, XState, TryToSend, IndexValue, SendOrder From Tbl_Send ");
+                // Each row keeps its own XTime, the key of both tables. The default would give all
+                // rows of one copy the same time, and the copy would fail.
+                sb.Append(" ExData1, XState, TryToSend, IndexValue, SendOrder, XTime) Select Mobile, SMS, SMSType, ProgName, UserName, ComputerName, ExData, ");
+                sb.Append(" ExData1, XState, TryToSend, IndexValue, SendOrder, XTime From Tbl_Send ");
                 // This expression must stay identical to the one in Send_Sms_To_List. If either
                 // side changes alone, every queued message is moved out on the next poll.
                 sb.Append(" Where isnull(Indexvalue,0) != checksum(SMS)+601508 ");

@@ -53,7 +53,6 @@ namespace JALSATIX.Tests
 
         DateTime Queue(string sMobile, string sSMS)
         {
-            Thread.Sleep(10); // XTime, the key, is the time of the insert
             Assert.True(db.Send_Sms_To_List(sMobile, sSMS, false));
             return Convert.ToDateTime(db.Open_SQL(" Select XTime From Tbl_Send Where SMS = @SMS ", new object[] { "SMS" }, new object[] { sSMS }).Tables[0].Rows[0][0]);
         }
@@ -104,6 +103,9 @@ namespace JALSATIX.Tests
             Assert.Equal(1000, row["SendOrder"]);
             Queue("09120000002", "Hello");
             Assert.Equal("E", db.Open_SQL_Scalar(" Select SMSType From Tbl_Send Where Mobile = '09120000002' "));
+            for (int i = 0; i < 10; i++)
+                Assert.True(db.Send_Sms_To_List("0913000000" + i, "list", false));
+            Assert.Equal(10, Convert.ToInt32(db.Open_SQL_Scalar(" Select Count(*) From Tbl_Send Where SMS = 'list' ")));
         }
 
         [Fact]
@@ -120,6 +122,8 @@ namespace JALSATIX.Tests
             DateTime dtUrgent = Convert.ToDateTime(db.Open_SQL_Scalar(" Select XTime From Tbl_Send Where SendOrder = 2000 "));
             Thread.Sleep(10);
             Assert.True(db.Execute_SQL(" Insert Into Tbl_Send (Mobile, SMS, SMSType, ProgName, SendOrder) Values('09120000005', 'spy', 'E', 'X', 5000) ", NoParams, NoParams));
+            Thread.Sleep(10);
+            Assert.True(db.Execute_SQL(" Insert Into Tbl_Send (Mobile, SMS, SMSType, ProgName, SendOrder) Values('09120000005', 'spy', 'E', 'X', 5000) ", NoParams, NoParams));
 
             Assert.Equal("urgent", db.Get_One_New_Row(ref sMobile, ref sType, ref dt, ref sProg));
             Assert.Equal("09120000004", sMobile);
@@ -127,7 +131,7 @@ namespace JALSATIX.Tests
             Assert.Equal("X", sProg);
             Assert.Equal(dtUrgent, dt);
             Assert.Equal(0, Convert.ToInt32(db.Open_SQL_Scalar(" Select Count(*) From Tbl_Send Where SMS = 'spy' ")));
-            Assert.Equal(1, Convert.ToInt32(db.Open_SQL_Scalar(" Select Count(*) From Tbl_ECopy Where SMS = 'spy' ")));
+            Assert.Equal(2, Convert.ToInt32(db.Open_SQL_Scalar(" Select Count(*) From Tbl_ECopy Where SMS = 'spy' ")));
         }
 
         [Fact]
