@@ -47,8 +47,8 @@ namespace JALSATIX
         }
         /// <summary>
         /// strLoginType must be exactly "WIN" or "SQL". Any other value yields a string with no
-        /// credentials at all. The values are concatenated without escaping, so a ';' in any of
-        /// them changes the connection string.
+        /// credentials at all. User ID and password are quoted where they need it; the server and
+        /// database names are concatenated as they are.
         /// </summary>
         public static string Create_ConnectionString(string strServerName, string strDataBaseName, string strLoginType, string strUserID, string strUserPass)
         {
@@ -57,7 +57,7 @@ namespace JALSATIX
             if (strLoginType == "WIN")
                 strCon += "Integrated Security=true;";
             else if (strLoginType == "SQL")
-                strCon += "User ID=" + strUserID + ";Password=" + strUserPass + ";";
+                strCon += new SqlConnectionStringBuilder { UserID = strUserID, Password = strUserPass }.ConnectionString + ";";
             // This is the connect timeout only. Commands that set CommandTimeout to XTIMEOUT may
             // run for up to 3600 s.
             strCon += "Connection Timeout=60";
@@ -656,6 +656,10 @@ namespace JALSATIX
             {
                 return -1;
             }
+            finally
+            {
+                Connection.Close();
+            }
             if (Count > 0) return 0;
             else return 1;
         }
@@ -1031,9 +1035,9 @@ namespace JALSATIX
                 }
 
 
-                // TxYear is rewritten only when the year lies outside 1300 to 1400. A year inside
-                // that range is left as typed.
-                if (iYear < 1300 || iYear > 1400) TxYear.Text = Convert.ToString(iYear);
+                // A year outside 1300 to 1400 falls back to iYear, as an unparsable one does.
+                if (iYear < 1300 || iYear > 1400) iYear = Database.iYear;
+                TxYear.Text = Convert.ToString(iYear);
                 TxMonth.Text = iMonth < 10 ? "0" + iMonth.ToString() : iMonth.ToString();
                 TxDay.Text = iDay < 10 ? "0" + iDay.ToString() : iDay.ToString();
             }
