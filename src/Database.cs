@@ -457,11 +457,11 @@ namespace JALSATIX
         /// <summary>
         /// The result of Execute_SQL is ignored, so a failed state update leaves no trace.
         /// </summary>
-        public void Set_SMSState(string sState, DateTime DTX)
+        public void Set_SMSState(string sState, DateTime XTime)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(" Update Tbl_Send Set XState = @State Where XTime = @XTime ");
-            Execute_SQL(sb.ToString(), new object[] { "State", "XTime" }, new object[] { sState, DTX });
+            Execute_SQL(sb.ToString(), new object[] { "State", "XTime" }, new object[] { sState, XTime });
         }
 
 
@@ -478,8 +478,8 @@ namespace JALSATIX
             try
             {
                 string strMdfPhysicalName;
-                string sTlmLogicalName = "";
-                string sTldLogicalName = "";
+                string sMdfLogicalName = "";
+                string sLdfLogicalName = "";
 
                 //Open connection
                 try
@@ -536,13 +536,13 @@ namespace JALSATIX
                     // the Move clauses to cover everything.
                     if (ds.Tables[0].Rows[0]["Type"].ToString() == "D")
                     {
-                        sTlmLogicalName = ds.Tables[0].Rows[0]["LogicalName"].ToString();
-                        sTldLogicalName = ds.Tables[0].Rows[1]["LogicalName"].ToString();
+                        sMdfLogicalName = ds.Tables[0].Rows[0]["LogicalName"].ToString();
+                        sLdfLogicalName = ds.Tables[0].Rows[1]["LogicalName"].ToString();
                     }
                     else if (ds.Tables[0].Rows[0]["Type"].ToString() == "L")
                     {
-                        sTldLogicalName = ds.Tables[0].Rows[0]["LogicalName"].ToString();
-                        sTlmLogicalName = ds.Tables[0].Rows[1]["LogicalName"].ToString();
+                        sLdfLogicalName = ds.Tables[0].Rows[0]["LogicalName"].ToString();
+                        sMdfLogicalName = ds.Tables[0].Rows[1]["LogicalName"].ToString();
                     }
                 }
                 catch
@@ -598,8 +598,8 @@ namespace JALSATIX
                 cmd.Parameters.AddWithValue("DBName", "PaymentSMS");
                 cmd.Parameters.AddWithValue("DISK", strBackupPath + "PaymentSMS.Sys");
                 cmd.Parameters.AddWithValue("SQLPath", strMdfPhysicalName);
-                cmd.Parameters.AddWithValue("TMdfName", sTlmLogicalName);
-                cmd.Parameters.AddWithValue("TLogName", sTldLogicalName);
+                cmd.Parameters.AddWithValue("TMdfName", sMdfLogicalName);
+                cmd.Parameters.AddWithValue("TLogName", sLdfLogicalName);
 
                 try
                 {
@@ -1488,12 +1488,12 @@ namespace JALSATIX
         public static bool Run_Once()
         {
             int iRunOnce = 0;
-            Process[] py = Process.GetProcesses();
-            for (int i = 0; i < py.Length; i++)
+            Process[] processes = Process.GetProcesses();
+            for (int i = 0; i < processes.Length; i++)
             {
                 try
                 {
-                    if (py[i].MainModule.FileVersionInfo.ProductName == "JALSATIX")
+                    if (processes[i].MainModule.FileVersionInfo.ProductName == "JALSATIX")
                         iRunOnce++;
                 }
                 catch { }
