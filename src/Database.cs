@@ -459,9 +459,7 @@ namespace JALSATIX
         /// </summary>
         public void Set_SMSState(string sState, DateTime XTime)
         {
-            StringBuilder sb = new StringBuilder();
-            sb.Append(" Update Tbl_Send Set XState = @State Where XTime = @XTime ");
-            Execute_SQL(sb.ToString(), new object[] { "State", "XTime" }, new object[] { sState, XTime });
+            Execute_SQL(" Update Tbl_Send Set XState = @State Where XTime = @XTime ", new object[] { "State", "XTime" }, new object[] { sState, XTime });
         }
 
 
