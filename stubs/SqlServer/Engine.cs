@@ -122,12 +122,15 @@ class Session : IDisposable
     public List<ResultSet> Procedure(string name, Dictionary<string, object> parameters)
     {
         output = new();
-        Guard(() =>
-        {
-            if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) ExecuteSql(parameters);
-            else CallProcedure(name, parameters);
-        });
+        Guard(() => Call(name, parameters));
         return output;
+    }
+
+    /// <summary>An RPC request or an EXEC statement: sp_executesql, or a stored procedure.</summary>
+    void Call(string name, Dictionary<string, object> args)
+    {
+        if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) ExecuteSql(args);
+        else CallProcedure(name, args);
     }
 
     void Guard(Action action)
@@ -387,8 +390,7 @@ class Session : IDisposable
         var args = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         foreach (ExecuteParameter p in reference.Parameters)
             args[p.Variable?.Name.TrimStart('@') ?? "#" + args.Count] = Eval(p.ParameterValue);
-        if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) ExecuteSql(args);
-        else CallProcedure(name, args);
+        Call(name, args);
     }
 
     /// <summary>A backup is an SQLite database file; its data file is named after it and its log is that name with _log.</summary>
